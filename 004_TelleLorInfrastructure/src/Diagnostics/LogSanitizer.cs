@@ -50,8 +50,8 @@ public static partial class LogSanitizer
     private static partial Regex EmailAddress();
 
     [GeneratedRegex(@"sun\.arch\.data\.model\s*=\s*(32|64)", RegexOptions.IgnoreCase)]
-    private static partial Regex JavaDataModel();
+    internal static partial Regex JavaDataModel();
 
     [GeneratedRegex(@"version [\""'](?<version>[0-9]+)(?:\.(?<minor>[0-9]+))?", RegexOptions.IgnoreCase)]
-    private static partial Regex VersionNumber();
+    internal static partial Regex VersionNumber();
 }

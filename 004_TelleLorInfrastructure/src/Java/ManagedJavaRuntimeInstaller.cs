@@ -64,8 +64,8 @@ public sealed class ManagedJavaRuntimeInstaller : IJavaRuntimeInstaller
         progress?.Report(new("java-download", $"Preparando Java {majorVersion} para Spars…", 0));
         // Progress for the download spans 0 to 0.08 of the overall launch; for example 20 MB of
         // about 40 MB reports 0.04.
-        await new VerifiedDownloader(http).DownloadAsync(release.DownloadUrl, archivePath, null, release.Bytes, cancellationToken, hash: release.Hash,
-            onProgress: (bytes, total) => progress?.Report(new("java-download", $"Descargando Java {majorVersion}: {bytes / 1048576.0:F1} / {release.Bytes / 1048576.0:F1} MB", .08 * bytes / release.Bytes)));
+        await new VerifiedDownloader(http).DownloadAsync(release.DownloadUrl, archivePath, null, release.Bytes, cancellationToken, expectedSha256: release.Hash,
+            progress: (bytes, total) => progress?.Report(new("java-download", $"Descargando Java {majorVersion}: {bytes / 1048576.0:F1} / {release.Bytes / 1048576.0:F1} MB", .08 * bytes / release.Bytes)));
 
         // Extraction goes into a fresh, uniquely named folder so a half-unpacked archive never
         // sits at the live runtime path.

@@ -303,7 +303,7 @@ internal sealed class ForgeOptiFineInstaller
             OptiFineSha1,
             OptiFineSize,
             cancellationToken,
-            expectedFinalSha256: "2739760a70fca6ae5c7dc817bcc6283f18f55e38fa23778da7f387a6b724b2c4");
+            expectedSha256: "2739760a70fca6ae5c7dc817bcc6283f18f55e38fa23778da7f387a6b724b2c4");
     }
 
     /// <summary>

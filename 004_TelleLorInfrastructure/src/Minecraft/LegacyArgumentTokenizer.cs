@@ -4,10 +4,8 @@ using System.Text.Json.Serialization;
 using TelleLor.Application.Abstractions;
 using TelleLor.Application.Exceptions;
 using TelleLor.Domain.Accounts;
-using TelleLor.Domain.Authentication;
 using TelleLor.Domain.Launching;
 using TelleLor.Domain.Settings;
-using TelleLor.Domain.Versions;
 
 namespace TelleLor.Infrastructure.Minecraft;
 

@@ -23,16 +23,16 @@ public sealed class MinecraftCompatibilityPreparer : IMinecraftCompatibilityPrep
         var pack200 = Path.Combine(appPaths.Root, "runtime", "compat", "pack200-0.3.0.jar");
         await new VerifiedDownloader(http).DownloadAsync(
             "https://repo.maven.apache.org/maven2/org/glavo/pack200/0.3.0/pack200-0.3.0.jar", pack200, null, 324952, cancellationToken,
-            hash: "9b65fae9a51947f8d9bb9f2baf5eeacbddc74423037372fe3d4f62b78f30635d");
+            expectedSha256: "9b65fae9a51947f8d9bb9f2baf5eeacbddc74423037372fe3d4f62b78f30635d");
         var lang = Path.Combine(appPaths.Root, "runtime", "compat", "commons-lang3-3.20.0.jar");
         await new VerifiedDownloader(http).DownloadAsync(
             "https://repo.maven.apache.org/maven2/org/apache/commons/commons-lang3/3.20.0/commons-lang3-3.20.0.jar", lang, null, 713862,
-            cancellationToken, hash: "69e5c9fa35da7a51a5fd2099dfe56a2d8d32cf233e2f6d770e796146440263f4");
+            cancellationToken, expectedSha256: "69e5c9fa35da7a51a5fd2099dfe56a2d8d32cf233e2f6d770e796146440263f4");
         var annotations = Path.Combine(appPaths.Root, "runtime", "compat", "javax.annotation-api-1.3.2.jar");
         await new VerifiedDownloader(http).DownloadAsync(
             "https://repo.maven.apache.org/maven2/javax/annotation/javax.annotation-api/1.3.2/javax.annotation-api-1.3.2.jar", annotations,
             null, 26586, cancellationToken,
-            hash: "e04ba5195bcd555dc95650f7cc614d151e4bcd52d29a10b8aa2197f3ab89ab9b");
+            expectedSha256: "e04ba5195bcd555dc95650f7cc614d151e4bcd52d29a10b8aa2197f3ab89ab9b");
         var transformerLibraries = new List<string>();
         // Each library is fetched with a pinned size and SHA-256 and appended in list order, which
         // becomes its classpath order.
@@ -49,7 +49,7 @@ public sealed class MinecraftCompatibilityPreparer : IMinecraftCompatibilityPrep
             // The local file name comes from the last URL path segment, for example
             // mixin-0.8.5.jar.
             var destination = Path.Combine(appPaths.Root, "runtime", "compat", Path.GetFileName(new Uri(url).AbsolutePath));
-            await new VerifiedDownloader(http).DownloadAsync(url, destination, null, size, cancellationToken, hash: sha);
+            await new VerifiedDownloader(http).DownloadAsync(url, destination, null, size, cancellationToken, expectedSha256: sha);
             transformerLibraries.Add(destination);
         }
         // Classpath order puts the bridge jar first, then the pinned libraries, then the version's

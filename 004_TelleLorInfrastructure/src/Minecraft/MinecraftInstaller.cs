@@ -60,8 +60,8 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
         IProgress<LaunchProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        // The Spars variant takes the native client path and never accepts an OptiFine jar.
-        if (clientVariant == MinecraftClientVariant.Spars)
+        // The Native variant takes the native client path and never accepts an OptiFine jar.
+        if (clientVariant == MinecraftClientVariant.Native)
         {
             if (!string.IsNullOrWhiteSpace(optiFineJarPath))
             {
@@ -77,12 +77,12 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
                 cancellationToken);
         }
 
-        if (clientVariant is not (MinecraftClientVariant.Forge or MinecraftClientVariant.Semidev))
+        if (clientVariant is not (MinecraftClientVariant.Forge or MinecraftClientVariant.OptiFine))
         {
             throw new ArgumentOutOfRangeException(nameof(clientVariant));
         }
 
-        // Forge and Semidev start from a vanilla preparation without the native client, then hand
+        // Forge and OptiFine start from a vanilla preparation without the native client, then hand
         // it to the Forge installer.
         var preparedVanilla = await PrepareInternalAsync(
             version,
@@ -95,7 +95,7 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
             optiFineJarPath,
             progress,
             cancellationToken,
-            semidev: clientVariant == MinecraftClientVariant.Semidev);
+            competitive: clientVariant == MinecraftClientVariant.OptiFine);
     }
 
     public async Task<PreparedMinecraftVersion> PrepareVanillaBenchmarkAsync(
@@ -228,22 +228,22 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
             "Minecraft 1.8.9 (" + variant + ") está preparado.",
             0.98));
         return new PreparedMinecraftVersion(
-            Version: metadata.Id,
+            VersionId: metadata.Id,
             MainClass: includeNative ? "net.minecraft.launchwrapper.Launch" : metadata.MainClass!,
             MinecraftArguments: metadata.MinecraftArguments!,
             ClientJarPath: clientJar,
             LibrariesDirectory: _paths.LibrariesDirectory,
-            ClassPath: classpath,
-            AssetsRoot: _paths.AssetsDirectory,
-            AssetIndex: metadata.AssetIndex.Id,
+            ClasspathEntries: classpath,
+            AssetsDirectory: _paths.AssetsDirectory,
+            AssetIndexId: metadata.AssetIndex.Id,
             NativesDirectory: nativesDirectory,
-            WorkingDirectory: workingDirectory,
+            GameDirectory: workingDirectory,
             LoggingArgument: loggingArgument,
             LoggingConfigurationPath: loggingConfiguration,
-            JvmArguments: includeNative
+            BootstrapArguments: includeNative
                 ? ["--tweakClass", "pro.spars.client.integration.SparsNativeTweaker"]
                 : Array.Empty<string>(),
-            IsNativeClient: true);
+            IncludeSparsRuntimeArguments: true);
     }
 
     private async Task DownloadAssetsAsync(
@@ -330,7 +330,7 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
         }
 
         await _downloader.DownloadAsync(
-            ManifestUrl, manifestPath, replaceValidFile: true, cancellationToken: cancellationToken);
+            ManifestUrl, manifestPath, forceDownload: true, cancellationToken: cancellationToken);
         var refreshed = await ReadJsonAsync<VersionManifest>(manifestPath, cancellationToken);
         return refreshed.Versions.FirstOrDefault(item => item.Id == version)
                ?? throw new LauncherException($"Minecraft {version} no aparece en el manifiesto oficial.");

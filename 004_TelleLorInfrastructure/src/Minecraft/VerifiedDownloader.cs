@@ -8,9 +8,9 @@ internal sealed class VerifiedDownloader(HttpClient httpClient)
     public async Task DownloadAsync(
         string url,
         string destination,
-        string? expectedSha1,
-        long? expectedSize,
-        CancellationToken cancellationToken,
+        string? expectedSha1 = null,
+        long? expectedSize = null,
+        CancellationToken cancellationToken = default,
         bool forceDownload = false,
         Action<long, long?>? progress = null,
         string? expectedSha256 = null)
