@@ -39,7 +39,11 @@ public final class Main {
             if (state.isFile()) {
                 try {
                     System.out.println("[stub] cosmetics state contents:");
-                    System.out.println(new String(Files.readAllBytes(state.toPath()), "UTF-8"));
+                    String text = new String(Files.readAllBytes(state.toPath()), "UTF-8");
+                    System.out.print(text);
+                    if (!text.endsWith("\n")) {
+                        System.out.println();
+                    }
                 } catch (Exception e) {
                     System.out.println("[stub] could not read the cosmetics state: " + e);
                 }
