@@ -15,6 +15,10 @@ mc="$data/minecraft"
 game_jar="$stubs/game/build/minecraft-stub.jar"
 
 bash "$stubs/game/build.sh" >/dev/null
+if ! command -v jar >/dev/null 2>&1; then
+    echo "'jar' was not found. Install Debian's openjdk-17-jdk-headless." >&2
+    exit 1
+fi
 
 sha1() { sha1sum "$1" | cut -d' ' -f1; }
 size() { wc -c <"$1" | tr -d ' '; }
