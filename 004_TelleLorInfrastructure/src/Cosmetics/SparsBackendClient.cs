@@ -75,6 +75,20 @@ public sealed class SparsBackendClient
             cancellationToken);
     }
 
+    /// <summary>
+    /// Sends a diagnostics report; the caller has already sanitized its lines.
+    /// </summary>
+    public async Task SendDiagnosticsAsync(
+        DiagnosticReportDto report,
+        CancellationToken cancellationToken)
+    {
+        using var request = Create(
+            HttpMethod.Post,
+            "api/v1/diagnostics");
+        request.Content = JsonContent.Create(report, options: JsonOptions);
+        await SendAsync<JsonElement>(request, cancellationToken);
+    }
+
     private async Task<T> GetWithRetryAsync<T>(
         string path,
         string token,
