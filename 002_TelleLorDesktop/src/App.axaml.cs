@@ -8,7 +8,7 @@ using TelleLor.Desktop.Views;
 
 namespace TelleLor.Desktop;
 
-public partial class App : Application
+public partial class App : Avalonia.Application
 {
     private LauncherServices? _services;
 

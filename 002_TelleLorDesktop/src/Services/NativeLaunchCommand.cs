@@ -119,7 +119,7 @@ internal static class NativeLaunchCommand
                     account.Id,
                     configuredJava,
                     maximumMemory,
-                    benchmarkModeEnabled: options.BenchmarkOptions is not null,
+                    DevelopmentBenchmark: options.BenchmarkOptions is not null,
                     options.BenchmarkOptions,
                     clientVariant,
                     options.OptiFineJarPath,
@@ -407,7 +407,7 @@ internal static class NativeLaunchCommand
         return true;
     }
 
-    private static async Task<bool> TryStartAutomaticUpdateAsync(LauncherServices services, LauncherSettings settings)
+    internal static async Task<bool> TryStartAutomaticUpdateAsync(LauncherServices services, LauncherSettings settings)
     {
         // The variable is cleared whether or not the update runs. This makes the skip apply to one
         // run only, and processes started later do not inherit it.

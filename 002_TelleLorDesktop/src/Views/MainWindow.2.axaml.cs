@@ -14,10 +14,10 @@ public partial class MainWindow : Window
     /// Shared static templates; each list item gets a freshly built control whose bindings resolve
     /// against that item as DataContext.
     /// </summary>
-    private static readonly FuncDataTemplate<CosmeticListItem> CosmeticCardTemplate =
+    public static readonly FuncDataTemplate<CosmeticListItem> CosmeticCardTemplate =
         new((_, _) => BuildCosmeticCard());
 
-    private static readonly FuncDataTemplate<string> MonospaceLineTemplate =
+    public static readonly FuncDataTemplate<string> MonospaceLineTemplate =
         new((_, _) => BuildMonospaceLine());
 
     private static Control BuildCosmeticCard()

@@ -14,6 +14,77 @@ public partial class MainWindow : Window
         InitializeComponent();
     }
 
+    private void OnMinimizeWindow(object? sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+
+    private void OnCloseWindow(object? sender, RoutedEventArgs e) => Close();
+
+    private void OnSideNavSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        // The section itself is bound; an open account sheet closes so the chosen view is seen.
+        if (DataContext is MainViewModel model)
+        {
+            model.IsAddingAccount = false;
+            model.IsAddingPremiumAccount = false;
+        }
+    }
+
+    private void OnChangeTwoFactor(object? sender, RoutedEventArgs e)
+    {
+        // Two-factor settings have no source in the project; the button stays hidden.
+    }
+
+    private async void OnLogout(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel model && !model.IsBusy)
+        {
+            await model.LogoutAsync();
+        }
+    }
+
+    private async void OnAddPremiumAccount(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel model)
+        {
+            await model.SignInPremiumCommand.ExecuteAsync(null);
+        }
+    }
+
+    private async void OnAddOfflineAccount(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel model)
+        {
+            await model.AddOfflineAccountAsync();
+        }
+    }
+
+    private void OnCancelAccountSheet(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel model)
+        {
+            model.IsAddingAccount = false;
+            model.IsAddingPremiumAccount = false;
+        }
+    }
+
+    private void OnBackToMainSheet(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is MainViewModel model)
+        {
+            model.IsAddingPremiumAccount = false;
+            model.IsAddingAccount = true;
+        }
+    }
+
+    private void OnOpenSettingsFromAccountSheet(object? sender, RoutedEventArgs e)
+    {
+        // The launch profiles and the OptiFine import live in Instancias.
+        if (DataContext is MainViewModel model)
+        {
+            model.IsAddingAccount = false;
+            model.SelectedSection = model.Sections[2];
+        }
+    }
+
     private async void SignInWindows_Click(object? sender, RoutedEventArgs e)
     {
         // Clicks while the view model is busy are ignored, so a second sign-in cannot start over

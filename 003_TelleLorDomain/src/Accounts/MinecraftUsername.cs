@@ -17,9 +17,8 @@ public sealed partial record MinecraftUsername
         // name with spaces is refused rather than silently changed.
         if (!UsernameRegex().IsMatch(value))
         {
-            throw new ArgumentException(
-                "El nombre de Minecraft debe tener entre 3 y 16 caracteres: letras, números o _.",
-                nameof(value));
+            // No parameter name, so the message reads cleanly where the window shows it.
+            throw new ArgumentException("El nombre de Minecraft debe tener entre 3 y 16 caracteres: letras, números o _.");
         }
 
         return new MinecraftUsername(value);

@@ -165,7 +165,11 @@ public static class LauncherUpdateTransaction
             var relative = Path.GetRelativePath(from, file);
             var destination = Path.Combine(to, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-            File.Copy(file, destination, overwrite: true);
+            // A copy moved over the old file replaces it whole, even while the old one is running
+            // (the helper itself runs from the target).
+            var temporary = destination + $".{Guid.NewGuid():N}.part";
+            File.Copy(file, temporary);
+            File.Move(temporary, destination, overwrite: true);
             if (journalPath is not null)
             {
                 Journal(journalPath, "copiado " + relative);
