@@ -68,8 +68,11 @@ public sealed class SqliteAccountRepository(string databaseFile) : IAccountRepos
 
     public async Task<PremiumAccount> UpsertPremiumAsync(PremiumAccount account, CancellationToken cancellationToken = default)
     {
-        var existing = (await GetAllAsync(cancellationToken)).OfType<PremiumAccount>()
-            .FirstOrDefault(stored => stored.MicrosoftAccountId == account.MicrosoftAccountId);
+        var existing = (await QueryAsync(
+                "SELECT id, kind, username, minecraft_uuid, microsoft_account_id FROM accounts WHERE microsoft_account_id = $microsoft",
+                cancellationToken,
+                ("$microsoft", account.MicrosoftAccountId)))
+            .FirstOrDefault();
         if (existing is null)
         {
             await AddAsync(account, cancellationToken);
