@@ -18,15 +18,8 @@ public partial class MainWindow : Window
 
     private void OnCloseWindow(object? sender, RoutedEventArgs e) => Close();
 
-    private void OnSideNavSelectionChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        // The section itself is bound; an open account sheet closes so the chosen view is seen.
-        if (DataContext is MainViewModel model)
-        {
-            model.IsAddingAccount = false;
-            model.IsAddingPremiumAccount = false;
-        }
-    }
+    // The section itself is bound; an open account sheet closes so the chosen view is seen.
+    private void OnSideNavSelectionChanged(object? sender, SelectionChangedEventArgs e) => OnCancelAccountSheet(sender, e);
 
     private void OnChangeTwoFactor(object? sender, RoutedEventArgs e)
     {

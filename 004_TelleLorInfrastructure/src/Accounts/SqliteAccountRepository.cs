@@ -10,6 +10,8 @@ namespace TelleLor.Infrastructure.Accounts;
 /// </summary>
 public sealed class SqliteAccountRepository(string databaseFile) : IAccountRepository
 {
+    private const string SelectAccounts = "SELECT id, kind, username, minecraft_uuid, microsoft_account_id FROM accounts";
+
     private readonly string _connectionString = new SqliteConnectionStringBuilder { DataSource = databaseFile }.ToString();
 
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
@@ -31,14 +33,14 @@ public sealed class SqliteAccountRepository(string databaseFile) : IAccountRepos
 
     // rowid keeps the order in which accounts were added.
     public Task<IReadOnlyList<LauncherAccount>> GetAllAsync(CancellationToken cancellationToken = default) =>
-        QueryAsync("SELECT id, kind, username, minecraft_uuid, microsoft_account_id FROM accounts ORDER BY rowid", cancellationToken);
+        QueryAsync(SelectAccounts + " ORDER BY rowid", cancellationToken);
 
     public async Task<LauncherAccount?> GetActiveAsync(CancellationToken cancellationToken = default) =>
-        (await QueryAsync("SELECT id, kind, username, minecraft_uuid, microsoft_account_id FROM accounts WHERE is_active = 1", cancellationToken))
+        (await QueryAsync(SelectAccounts + " WHERE is_active = 1", cancellationToken))
         .FirstOrDefault();
 
     public async Task<LauncherAccount?> GetByIdAsync(Guid accountId, CancellationToken cancellationToken = default) =>
-        (await QueryAsync("SELECT id, kind, username, minecraft_uuid, microsoft_account_id FROM accounts WHERE id = $id", cancellationToken,
+        (await QueryAsync(SelectAccounts + " WHERE id = $id", cancellationToken,
             ("$id", accountId.ToString()))).FirstOrDefault();
 
     public Task AddAsync(LauncherAccount account, CancellationToken cancellationToken = default)
@@ -69,7 +71,7 @@ public sealed class SqliteAccountRepository(string databaseFile) : IAccountRepos
     public async Task<PremiumAccount> UpsertPremiumAsync(PremiumAccount account, CancellationToken cancellationToken = default)
     {
         var existing = (await QueryAsync(
-                "SELECT id, kind, username, minecraft_uuid, microsoft_account_id FROM accounts WHERE microsoft_account_id = $microsoft",
+                SelectAccounts + " WHERE microsoft_account_id = $microsoft",
                 cancellationToken,
                 ("$microsoft", account.MicrosoftAccountId)))
             .FirstOrDefault();

@@ -423,7 +423,7 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
         }
     }
 
-    private static bool FilesHaveSameContent(string left, string right)
+    internal static bool FilesHaveSameContent(string left, string right)
     {
         var leftInfo = new FileInfo(left);
         var rightInfo = new FileInfo(right);

@@ -25,7 +25,7 @@ internal sealed class NativeClientInstaller
             ?? Path.Combine(AppContext.BaseDirectory, "SparsNative", "tellelor-native.jar");
     }
 
-    public async Task<IReadOnlyList<string>> PrepareAsync(
+    public Task<IReadOnlyList<string>> PrepareAsync(
         IProgress<LaunchProgress>? progress,
         CancellationToken cancellationToken)
     {
@@ -34,7 +34,7 @@ internal sealed class NativeClientInstaller
         if (File.Exists(_bundledJar))
         {
             // The copy in the data folder is replaced only when it differs from the bundled one.
-            if (!await HasSameContentAsync(_bundledJar, target, cancellationToken))
+            if (!File.Exists(target) || !MinecraftInstaller.FilesHaveSameContent(_bundledJar, target))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 var temporary = target + $".{Guid.NewGuid():N}.part";
@@ -55,13 +55,6 @@ internal sealed class NativeClientInstaller
             throw new LauncherException("Falta el cliente Spars Native. Reinstala TelleLor para recuperarlo.");
         }
 
-        return [target];
-    }
-
-    private static async Task<bool> HasSameContentAsync(string source, string target, CancellationToken cancellationToken)
-    {
-        await using var stream = File.OpenRead(source);
-        var sha256 = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream, cancellationToken));
-        return await VerifiedDownloader.IsValidAsync(target, null, stream.Length, cancellationToken, sha256);
+        return Task.FromResult<IReadOnlyList<string>>([target]);
     }
 }
