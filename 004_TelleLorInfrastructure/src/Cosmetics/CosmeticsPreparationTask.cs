@@ -30,8 +30,7 @@ public sealed class CosmeticsPreparationTask(AppPaths paths, SparsBackendClient?
             var cosmetics = await SyncAsync(session.PlayerName, cancellationToken);
             progress?.Report(new LaunchProgress("cosmetics", $"Cosméticos listos: {cosmetics.Count(item => item.Equipped)} equipados."));
         }
-        catch (Exception exception) when (exception is HttpRequestException or SparsBackendException or InvalidDataException or JsonException
-                                              || (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
+        catch (Exception exception) when (SparsBackendClient.IsBackendFailure(exception, cancellationToken))
         {
             // The game starts without cosmetics rather than not at all.
             log.Error("No se pudieron sincronizar los cosméticos.", exception);

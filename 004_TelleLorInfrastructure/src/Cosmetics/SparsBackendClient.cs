@@ -89,6 +89,14 @@ public sealed class SparsBackendClient
         await SendAsync<JsonElement>(request, cancellationToken);
     }
 
+    /// <summary>
+    /// A backend that can't be reached or answers badly; callers log it and go on. A cancellation
+    /// the caller asked for is not one.
+    /// </summary>
+    internal static bool IsBackendFailure(Exception exception, CancellationToken cancellationToken) =>
+        exception is HttpRequestException or SparsBackendException or InvalidDataException or JsonException
+        || (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested);
+
     private async Task<T> GetWithRetryAsync<T>(
         string path,
         string token,

@@ -38,9 +38,7 @@ public sealed class DiagnosticsReporter(SparsBackendClient? backend, ILauncherLo
             await backend!.SendDiagnosticsAsync(sanitized, cancellationToken);
             return true;
         }
-        catch (Exception exception) when (exception is HttpRequestException or SparsBackendException or InvalidDataException
-                                              or System.Text.Json.JsonException
-                                              || (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
+        catch (Exception exception) when (SparsBackendClient.IsBackendFailure(exception, cancellationToken))
         {
             log.Error("No se pudo enviar el diagnóstico " + report.Event + ".", exception);
             return false;
