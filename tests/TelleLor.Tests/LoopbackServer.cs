@@ -10,13 +10,26 @@ namespace TelleLor.Tests;
 /// </summary>
 internal sealed class LoopbackServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
 
     public LoopbackServer(Func<int, string, string, (int Status, string Body)> answer)
     {
-        Address = FreeAddress();
-        _listener.Prefixes.Add(Address.ToString());
-        _listener.Start();
+        // The probed port can be taken before the listener binds it (tests run in parallel), so try another.
+        while (true)
+        {
+            Address = FreeAddress();
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(Address.ToString());
+            try
+            {
+                _listener.Start();
+                break;
+            }
+            catch (HttpListenerException)
+            {
+                _listener.Close();
+            }
+        }
         _ = Task.Run(async () =>
         {
             while (_listener.IsListening)
