@@ -96,8 +96,9 @@ internal static class NativeLaunchCommand
                     throw new InvalidOperationException("--java debe indicar una instalación Java 8 o Java 21 de 64 bits.");
                 }
 
-                // The explicit runtime's major version replaces the preferred one, so the launch
-                // asks for the Java that was actually given.
+                // The explicit runtime's path and major version replace the saved ones, so the
+                // launch asks for the Java that was actually given.
+                configuredJava = explicitPath;
                 requiredJavaMajor = explicitRuntime.MajorVersion;
             }
 

@@ -83,6 +83,7 @@ internal static class SmokeLaunchCommand
             }
             var progress = new Progress<TelleLor.Domain.Launching.LaunchProgress>(value =>
                 Console.WriteLine($"[{value.Stage}] {value.Message}"));
+            var launchStarted = DateTime.UtcNow;
             var game = vanilla
                 ? await LaunchVanillaAsync(services, account, javaPath, maximumMemoryMb, progress)
                 : await services.Coordinator.LaunchAsync(new(account.Id, javaPath), progress);
@@ -90,7 +91,7 @@ internal static class SmokeLaunchCommand
             var waitDelay = Task.Delay(TimeSpan.FromSeconds(waitSeconds));
             var completion = completionFile is null
                 ? null
-                : WaitForFileAsync(completionFile, TimeSpan.FromSeconds(waitSeconds));
+                : WaitForFileAsync(completionFile, launchStarted, TimeSpan.FromSeconds(waitSeconds));
             // Whichever task finishes first decides the outcome. Output that arrives after this
             // point no longer changes the result.
             var observed = completion is null
@@ -204,18 +205,19 @@ internal static class SmokeLaunchCommand
         }
     }
 
-    private static async Task<bool> WaitForFileAsync(string path, TimeSpan timeout)
+    private static async Task<bool> WaitForFileAsync(string path, DateTime writtenAfter, TimeSpan timeout)
     {
-        // Polls every 100 ms. It returns false on timeout instead of throwing.
+        // Polls every 100 ms. It returns false on timeout instead of throwing. A report left by an
+        // earlier run is older than this launch and doesn't count; a missing file reads as 1601.
         var deadline = DateTime.UtcNow + timeout;
         while (DateTime.UtcNow < deadline)
         {
-            if (File.Exists(path)) return true;
+            if (File.GetLastWriteTimeUtc(path) >= writtenAfter) return true;
             await Task.Delay(100);
         }
-        // One last check after the deadline, so a file created during the final delay still
+        // One last check after the deadline, so a file written during the final delay still
         // counts.
-        return File.Exists(path);
+        return File.GetLastWriteTimeUtc(path) >= writtenAfter;
     }
 
     private static string? ReadOption(IReadOnlyList<string> args, string name)

@@ -113,13 +113,15 @@ public sealed class SparsBackendClient
             }
             catch (Exception exception)
                 when (attempt < 3
-                    && exception is HttpRequestException or TimeoutException
+                    && (exception is HttpRequestException or TimeoutException
                         or SparsBackendException
                         {
                             // Only transport failures, timeouts and 5xx responses are retried. A
-                            // 4xx error or one on the third attempt propagates at once.
+                            // 4xx error or one on the third attempt propagates at once. The 3 s
+                            // limit ends a send as a cancellation the caller didn't ask for.
                             StatusCode: >= System.Net.HttpStatusCode.InternalServerError
-                        })
+                        }
+                        || (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested)))
             {
                 // The wait is 250 ms after attempt 1 and 500 ms after attempt 2, plus 0–124 ms of
                 // jitter. With three attempts the 1000 ms cap is never reached.

@@ -107,7 +107,7 @@ public sealed class ManagedJavaRuntimeInstaller : IJavaRuntimeInstaller
             cancellationToken.ThrowIfCancellationRequested();
 
             // An existing runtime is moved aside instead of deleted, so it can be restored if
-            // moving the new one into place fails.
+            // moving the new one into place fails; once the new one stands, the old copy goes.
             if (Directory.Exists(destination))
             {
                 previous = Path.Combine(runtimeRoot, release.Name + ".previous-" + Guid.NewGuid().ToString("N"));
@@ -115,6 +115,8 @@ public sealed class ManagedJavaRuntimeInstaller : IJavaRuntimeInstaller
             }
             try { Directory.Move(extracted, destination); }
             catch { if (previous != null && !Directory.Exists(destination)) Directory.Move(previous, destination); throw; }
+            if (previous != null)
+                try { Directory.Delete(previous, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             progress?.Report(new("java-ready", $"Java {majorVersion} preparado automáticamente", .1));
             return new JavaRuntime(Path.Combine(destination, "bin", "java.exe"), release.Major, release.Description + " · administrado por Spars", 64);
         }

@@ -243,7 +243,7 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
             BootstrapArguments: includeNative
                 ? ["--tweakClass", "pro.spars.client.integration.SparsNativeTweaker"]
                 : Array.Empty<string>(),
-            IncludeSparsRuntimeArguments: true);
+            IncludeSparsRuntimeArguments: includeNative);
     }
 
     private async Task DownloadAssetsAsync(

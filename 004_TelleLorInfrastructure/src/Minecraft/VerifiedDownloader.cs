@@ -50,6 +50,8 @@ internal sealed class VerifiedDownloader(HttpClient httpClient)
             }
             // Final report covers the last bytes that did not reach the 1 MB step.
             progress?.Invoke(received, expectedSize ?? response.Content.Headers.ContentLength);
+            // Closed before the check, so every byte is on disk and the file can be read and moved.
+            await target.DisposeAsync();
             // Re-verifying the temporary file before the move means the destination is only ever
             // replaced by a file that passed the size and hash checks.
             if (!await IsValidAsync(temporary, expectedSha1, expectedSize, cancellationToken, expectedSha256))

@@ -22,6 +22,30 @@ public sealed class CommandsTests
         Assert.Contains("Minecraft terminó con código 0.", File.ReadAllText(Directory.GetFiles(Path.Combine(data, "logs")).Single()));
     }
 
+    [Fact]
+    public async Task The_smoke_run_waits_for_a_new_report_not_one_left_by_an_earlier_run()
+    {
+        var data = Stubs.SeededDataDirectory();
+        var report = Path.Combine(data, "report.json");
+        File.WriteAllText(report, "{}");
+
+        Assert.Equal(0, await SmokeLaunchCommand.RunAsync(
+            ["--smoke-launch", "--data-dir", data, "--java", Stubs.Java8, "--wait-seconds", "10", "--completion-file", report]));
+        Assert.Contains("Minecraft terminó con código 0.", File.ReadAllText(Directory.GetFiles(Path.Combine(data, "logs")).Single()));
+    }
+
+    [Fact]
+    public async Task The_vanilla_reference_gets_no_Spars_runtime_arguments()
+    {
+        var data = Stubs.SeededDataDirectory();
+
+        Assert.Equal(0, await SmokeLaunchCommand.RunAsync(
+            ["--smoke-launch", "--client-mode", "vanilla", "--data-dir", data, "--java", Stubs.Java8, "--wait-seconds", "10"]));
+        var log = File.ReadAllText(Directory.GetFiles(Path.Combine(data, "logs")).Single());
+        Assert.Contains("Iniciando referencia vanilla:", log);
+        Assert.DoesNotContain("-Dspars.", log);
+    }
+
     [Theory]
     [InlineData(MinecraftClientVariant.Native, "--launch-forge", "--launch-forge no puede combinarse con --launch-native.")]
     [InlineData(MinecraftClientVariant.Native, "--benchmark-profile core-hud", "Las opciones --benchmark-* requieren --benchmark-mode.")]

@@ -35,6 +35,20 @@ public sealed class MinecraftFilesTests : IDisposable
     }
 
     [Fact]
+    public async Task A_download_that_passes_its_checks_takes_the_destination()
+    {
+        var body = "client"u8.ToArray();
+        using var http = new HttpClient(new AnsweringHandler((_, _) =>
+            Task.FromResult(new HttpResponseMessage { Content = new ByteArrayContent(body) })));
+        var destination = Path.Combine(_directory, "client.jar");
+
+        await new VerifiedDownloader(http).DownloadAsync(
+            "https://downloads.test/client.jar", destination, Convert.ToHexString(SHA1.HashData(body)), body.Length);
+
+        Assert.Equal(body, File.ReadAllBytes(destination));
+    }
+
+    [Fact]
     public void A_native_entry_that_leaves_the_folder_is_refused()
     {
         var archive = Zip("natives.jar", "../escape.so");

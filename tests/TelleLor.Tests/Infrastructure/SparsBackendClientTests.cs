@@ -22,6 +22,20 @@ public sealed class SparsBackendClientTests : IDisposable
     }
 
     [Fact]
+    public async Task A_send_past_the_time_limit_is_retried()
+    {
+        using var http = new HttpClient(new AnsweringHandler(async (number, cancellationToken) =>
+        {
+            if (number == 1) await Task.Delay(Timeout.Infinite, cancellationToken);
+            return new HttpResponseMessage { Content = new StringContent("{\"cosmetics\":[],\"equipped\":[]}") };
+        }));
+
+        var sync = await new SparsBackendClient(http, new Uri("https://backend.test/")).GetSyncAsync("token", default);
+
+        Assert.Empty(sync.Cosmetics);
+    }
+
+    [Fact]
     public async Task A_client_error_is_not_retried()
     {
         using var server = new LoopbackServer((_, _, _) => (401, "{\"code\":\"unauthorized\",\"message\":\"Sesión caducada.\"}"));
