@@ -88,14 +88,14 @@ public sealed class LaunchCoordinator
 
             // An explicit MaximumMemoryMb always wins; the advisor is asked only when it is null,
             // and only then is the automatic value reported.
-            var automaticMemory = request.MaximumMemoryMb ?? _memoryAdvisor.Recommend(java).MaximumMemoryMb;
+            var maximumMemoryMb = request.MaximumMemoryMb ?? _memoryAdvisor.Recommend(java).MaximumMemoryMb;
             if (request.MaximumMemoryMb is null)
-                progress?.Report(new LaunchProgress("memory", $"RAM automática: {automaticMemory} MB"));
+                progress?.Report(new LaunchProgress("memory", $"RAM automática: {maximumMemoryMb} MB"));
             var plan = _planFactory.Create(
                 java,
                 prepared,
                 session,
-                automaticMemory,
+                maximumMemoryMb,
                 request.DevelopmentBenchmark,
                 request.BenchmarkOptions);
             _log.Info("Iniciando: " + plan.DisplayCommand);

@@ -15,8 +15,7 @@ public static partial class LogSanitizer
         var redactedManualUsernameInput = RedactUsername(redactedUsernameInput, currentUsername);
         var redactedUserPaths = WindowsUserPath().Replace(redactedManualUsernameInput, @"\Users\[redacted]");
         var redactedEmails = EmailAddress().Replace(redactedUserPaths, "[redacted-email]");
-        var redactedPosixHomePaths = UnixUserPath().Replace(redactedEmails, "[redacted-home]");
-        return redactedPosixHomePaths;
+        return UnixUserPath().Replace(redactedEmails, "[redacted-home]");
     }
 
     private static string RedactUsername(string input, string currentUsername)

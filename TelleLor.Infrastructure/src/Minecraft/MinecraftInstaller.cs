@@ -202,8 +202,8 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
         var assetIndex = await ReadJsonAsync<AssetIndex>(assetIndexPath, cancellationToken);
         await DownloadAssetsAsync(assetIndex, progress, cancellationToken);
 
-        var loggingArgument = (string?)null;
-        var loggingConfiguration = (string?)null;
+        string? loggingArgument = null;
+        string? loggingConfiguration = null;
         if (metadata.Logging?.Client is { } client)
         {
             var localConfig = Path.Combine(
