@@ -21,7 +21,7 @@ internal sealed class ForgeOptiFineInstaller
     internal const string OptiFineVersion = "1.8.9_HD_U_M5";
     internal const string OptiFineFileName = "OptiFine_1.8.9_HD_U_M5.jar";
 
-    private const string ForgeCoordinate = "net.minecraftforge:forge:1.8.9-11.15.1.2318-1.8.9";
+    private const string ForgeCoordinate = "net.minecraftforge:forge:" + ForgeVersion;
     private const string ForgeInstallerSha1 = "ec0293ff0776b8831f2ed90511bab76e635dda0c";
     private const string ForgeUniversalSha1 = "beda619c465af293e63952dd573c137c17c0a4cd";
     private const string OptiFineSha1 = "d362d58a28f5373b141b9e426e8e160638bfafcd";
@@ -59,9 +59,9 @@ internal sealed class ForgeOptiFineInstaller
         progress?.Report(new LaunchProgress("forge", "Preparando Forge 11.15.1.2318…", 0.32));
         var installerPath = Path.Combine(
             _paths.ForgeInstallerDirectory,
-            "forge-1.8.9-11.15.1.2318-1.8.9-installer.jar");
-        const string installerUrl = "https://maven.minecraftforge.net/net/minecraftforge/forge/" +
-            "1.8.9-11.15.1.2318-1.8.9/forge-1.8.9-11.15.1.2318-1.8.9-installer.jar";
+            "forge-" + ForgeVersion + "-installer.jar");
+        const string installerUrl = ForgeMavenUrl + "net/minecraftforge/forge/" +
+            ForgeVersion + "/forge-" + ForgeVersion + "-installer.jar";
         await _downloader.DownloadAsync(installerUrl, installerPath, ForgeInstallerSha1, null,
             cancellationToken);
 
@@ -252,7 +252,7 @@ internal sealed class ForgeOptiFineInstaller
     {
         using var response = await HttpsDownloads.GetAsync(
             _httpClient,
-            "https://optifine.net/adloadx?f=OptiFine_1.8.9_HD_U_M5.jar",
+            "https://optifine.net/adloadx?f=" + OptiFineFileName,
             cancellationToken);
         response.EnsureSuccessStatusCode();
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
@@ -279,12 +279,12 @@ internal sealed class ForgeOptiFineInstaller
             // Relative hrefs are resolved against the page URL. Entities such as &amp; are decoded
             // first so that query matching sees the real text.
             if (Uri.TryCreate(
-                    new Uri("https://optifine.net/adloadx?f=OptiFine_1.8.9_HD_U_M5.jar"),
+                    new Uri("https://optifine.net/adloadx?f=" + OptiFineFileName),
                     WebUtility.HtmlDecode(match.Groups[1].Value), out var candidateUri) &&
                 candidateUri.Scheme == Uri.UriSchemeHttps &&
                 candidateUri.Host == "optifine.net" &&
                 candidateUri.AbsolutePath == "/downloadx" &&
-                candidateUri.Query.Contains("f=OptiFine_1.8.9_HD_U_M5.jar", StringComparison.Ordinal))
+                candidateUri.Query.Contains("f=" + OptiFineFileName, StringComparison.Ordinal))
             {
                 downloadUri = candidateUri;
                 break;
